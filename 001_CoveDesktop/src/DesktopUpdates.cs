@@ -102,7 +102,7 @@ namespace Cove.Desktop
 					if (operation != null) operation.Cancel();
 					if (!disposed && target != null && target.CanFocus) target.Focus();
 				};
-				dialog.Attach((owner as MainWindow)?.ContentSurface ?? owner);
+				dialog.Attach((owner as MainWindow)?.ContentSurface ?? (Control)owner);
 			}
 			dialog.Reveal(focus);
 			return dialog;

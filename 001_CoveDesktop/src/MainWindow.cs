@@ -114,7 +114,7 @@ namespace Cove.Desktop {
             contentSurface.Controls.Add(status);
             updates = new DesktopUpdates(this);
             updates.AvailabilityChanged += windowBar.SetAvailableUpdate;
-            windowBar.UpdateRequested += (sender, args) => updates.Check(userInitiated: true, parent: (Control)sender);
+            windowBar.UpdateRequested += (sender, args) => updates.Check(manual: true, trigger: (Control)sender);
             // The timeout only acts if the loaded document still belongs to the current
             // navigation; otherwise a new navigation owns the launch screen.
             handoffTimeout.Tick += async (sender, args) => {
@@ -160,11 +160,11 @@ namespace Cove.Desktop {
                 return;
             }
             const uint WmSystemCommand = 0x0112, WmPowerBroadcast = 0x0218;
-            const int PushToTalkHotKeyId = 0x4356, PowerSuspend = 4;
+            const int PushToTalkHotKeyId = PushToTalkShortcut.HotkeyId, PowerSuspend = 4;
             // Windows uses the low four bits of WM_SYSCOMMAND's wParam internally, so mask them.
             // CheckUpdatesCommand keeps its low nibble zero so the masked value still matches.
             if (message.Msg == WmSystemCommand && (message.WParam.ToInt64() & 0xFFF0) == CheckUpdatesCommand) {
-                updates?.Check(userInitiated: true);
+                updates?.Check(manual: true);
                 return;
             }
             if (message.Msg == WmHotKey && message.WParam.ToInt64() == PushToTalkHotKeyId) {
