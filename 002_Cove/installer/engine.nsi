@@ -2,7 +2,7 @@
 ; install.exe /S [/COVEUPDATE] [/DESKTOP=0|1] in a temporary working folder, where it writes
 ; its progress (plain digits, 0 to 100) to the file "progress". It exits 0 on success.
 ; makensis -DSOURCE=<Cove.exe's build output folder> -DOUTFILE=<engine.exe> engine.nsi
-Unicode true
+Target amd64-unicode
 Name "Cove"
 OutFile "${OUTFILE}"
 SilentInstall silent
