@@ -107,9 +107,9 @@ namespace Cove.Desktop
         protected override void OnLayout(LayoutEventArgs e)
         {
             base.OnLayout(e);
-            // The column is centred, and sits a little above the middle to leave room for the dots.
+            // The column is centred, with room above it for the dots.
             column.Location = new Point(Math.Max(0, (ClientSize.Width - column.Width) / 2),
-                Math.Max(Dots().Height, (ClientSize.Height - column.Height) / 2));
+                Math.Max(Dots().Height * 3, (ClientSize.Height - column.Height) / 2));
         }
 
         private Rectangle Dots()
