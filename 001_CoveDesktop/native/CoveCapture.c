@@ -18,7 +18,6 @@ typedef struct CoveCapture {
     HWND window;
     HMONITOR monitor;
     DWORD pid;
-    int fps;
     int refresh;       /* the next read gives a frame even if nothing changed */
     uint64_t last;     /* hash of the last frame given */
     int lastWidth, lastHeight;
@@ -113,7 +112,6 @@ EXPORT HRESULT CoveStartCapture(int kind, intptr_t handle, uint32_t expectedPid,
     probe.window = kind == 1 ? (HWND)handle : NULL;
     probe.monitor = kind == 2 ? (HMONITOR)handle : NULL;
     probe.pid = expectedPid;
-    probe.fps = 30;
     probe.refresh = 1;
     if (!Present(&probe, &bounds)) return NoSource;
     CoveCapture *capture = malloc(sizeof *capture);
@@ -224,9 +222,11 @@ EXPORT void CoveRefreshCapture(CoveCapture *capture)
     if (capture != NULL) capture->refresh = 1;
 }
 
+/* The caller paces its reads; GDI capture takes a frame per read, so the rate needs no state. */
 EXPORT void CoveSetCaptureRate(CoveCapture *capture, int fps)
 {
-    if (capture != NULL && fps > 0) capture->fps = fps;
+    (void)capture;
+    (void)fps;
 }
 
 EXPORT void CoveStopCapture(CoveCapture *capture)
