@@ -27,9 +27,7 @@ namespace Cove.Desktop
         {
             string state;
             try { state = ReadOrChange(command) ? "on" : "off"; }
-            catch (UnauthorizedAccessException) { state = "error"; }
-            catch (IOException) { state = "error"; }
-            catch (SecurityException) { state = "error"; }
+            catch (Exception error) when (Failed(error)) { state = "error"; }
             core.PostWebMessageAsString("cove:graphics:state:" + state);
         }
 
@@ -39,9 +37,11 @@ namespace Cove.Desktop
         private static bool Enabled()
         {
             try { return ReadOrChange("cove:graphics:read"); }
-            catch (Exception error) when (error is UnauthorizedAccessException || error is IOException ||
-                                          error is SecurityException) { return true; }
+            catch (Exception error) when (Failed(error)) { return true; }
         }
+
+        private static bool Failed(Exception error) =>
+            error is UnauthorizedAccessException || error is IOException || error is SecurityException;
 
         private static bool ReadOrChange(string command)
         {
