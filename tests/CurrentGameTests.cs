@@ -143,6 +143,8 @@ namespace Cove.Tests
             Assert.True(SteamGame.OwnsExecutable(common + @"team fortress 2\hl2.exe"));
             Assert.False(SteamGame.OwnsExecutable(common + @"Team Fortress 3\hl2.exe"));
             Assert.False(SteamGame.OwnsExecutable(common + "hl2.exe"));
+            // A game in another library, where the running app has no manifest.
+            Assert.False(SteamGame.OwnsExecutable(library + @"-other\steamapps\common\Team Fortress 2\hl2.exe"));
         }
     }
 }

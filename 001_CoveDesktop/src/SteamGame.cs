@@ -131,22 +131,33 @@ namespace Cove.Desktop
             // "D:\Lib\steamapps\appmanifest_440.acf" and compares "Foo" with its installdir.
             string manifest = Path.Combine(path.Substring(0, common), "steamapps",
                 "appmanifest_" + appId.ToString(CultureInfo.InvariantCulture) + ".acf");
-            // Shared access lets the manifest be read while Steam writes or replaces it.
-            using (var stream = new FileStream(manifest, FileMode.Open, FileAccess.Read,
-                FileShare.Read | FileShare.Write | FileShare.Delete))
-            using (var file = new StreamReader(stream))
+            // A manifest that is missing or can't be read, as for a game in another library,
+            // counts as not the running app.
+            try
             {
-                if (stream.Length > 262144)
+                // Shared access lets the manifest be read while Steam writes or replaces it.
+                using (var stream = new FileStream(manifest, FileMode.Open, FileAccess.Read,
+                    FileShare.Read | FileShare.Write | FileShare.Delete))
+                using (var file = new StreamReader(stream))
                 {
-                    return false;
+                    if (stream.Length > 262144)
+                    {
+                        return false;
+                    }
+                    // Takes the first installdir value without a slash or line break, matching per
+                    // line and ignoring case.
+                    Match install = Regex.Match(file.ReadToEnd(),
+                        @"(?im)^\s*""installdir""\s*""([^""\\/\r\n]+)""");
+                    return install.Success &&
+                           string.Equals(relative.Substring(0, slash), install.Groups[1].Value,
+                               StringComparison.OrdinalIgnoreCase);
                 }
-                // Takes the first installdir value without a slash or line break, matching per
-                // line and ignoring case.
-                Match install = Regex.Match(file.ReadToEnd(),
-                    @"(?im)^\s*""installdir""\s*""([^""\\/\r\n]+)""");
-                return install.Success &&
-                       string.Equals(relative.Substring(0, slash), install.Groups[1].Value,
-                           StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception error) when (error is SecurityException ||
+                                          error is UnauthorizedAccessException ||
+                                          error is IOException)
+            {
+                return false;
             }
         }
 
