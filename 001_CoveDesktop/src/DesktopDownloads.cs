@@ -9,14 +9,13 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Forms = System.Windows.Forms;
 
 namespace Cove.Desktop
 {
     /// <summary>Authorizes and observes downloads only from the Cove web app.</summary>
     internal sealed class DesktopDownloads : IDisposable
     {
-        private readonly Microsoft.Web.WebView2.WinForms.WebView2 browser;
+        private readonly WebView2 browser;
         private readonly CoreWebView2 core;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
         private readonly List<Transfer> transfers = new List<Transfer>();
@@ -26,7 +25,7 @@ namespace Cove.Desktop
         private string lastDirectory;
         private bool disposed;
 
-        internal DesktopDownloads(Microsoft.Web.WebView2.WinForms.WebView2 browser)
+        internal DesktopDownloads(WebView2 browser)
         {
             this.browser = browser;
             core = browser.CoreWebView2;
@@ -70,7 +69,7 @@ namespace Cove.Desktop
             }
 
             // The deferral holds the download until the queued prompt completes it.
-            Microsoft.Web.WebView2.Core.CoreWebView2Deferral deferral = e.GetDeferral();
+            CoreWebView2Deferral deferral = e.GetDeferral();
             // A clear issued while this request waits changes the generation, so the request
             // cancels instead of prompting.
             int generation = accountGeneration;
@@ -104,8 +103,8 @@ namespace Cove.Desktop
                             args.Cancel = true;
                             MessageBox.Show(browser.FindForm(),
                                 "Another download is using that filename. Choose a different name.",
-                                "Save file", Forms.MessageBoxButtons.OK,
-                                Forms.MessageBoxIcon.Information);
+                                "Save file", MessageBoxButtons.OK,
+                                MessageBoxIcon.Information);
                         };
                         // The page may navigate or the list may be cleared while the modal is
                         // open, so every check repeats afterwards.
@@ -124,13 +123,13 @@ namespace Cove.Desktop
                         e.Cancel = false;
                     }
                 } catch (InvalidOperationException) {
-                } catch (System.Runtime.InteropServices.COMException) {
+                } catch (COMException) {
                 } finally {
                     // The deferral is always completed, even after a failure, so the download is
                     // never left suspended.
                     try { deferral.Complete(); }
                     catch (InvalidOperationException) { }
-                    catch (System.Runtime.InteropServices.COMException) { }
+                    catch (COMException) { }
                 }
             });
             // One scheduled pump drains the queue. Later requests only join it.
@@ -220,7 +219,7 @@ namespace Cove.Desktop
                 }
             } catch (InvalidOperationException) {
                 // The WebView can become inaccessible while its host is disposed.
-            } catch (System.Runtime.InteropServices.COMException) {
+            } catch (COMException) {
             }
         }
 
@@ -256,7 +255,7 @@ namespace Cove.Desktop
                 core.DownloadStarting -= Starting;
                 core.IsDefaultDownloadDialogOpenChanged -= DialogChanged;
             } catch (InvalidOperationException) {
-            } catch (System.Runtime.InteropServices.COMException) {
+            } catch (COMException) {
             }
             Clear();
         }
@@ -451,7 +450,7 @@ namespace Cove.Desktop
                     old.BytesReceivedChanged -= Progress;
                     old.StateChanged -= StateChanged;
                 } catch (InvalidOperationException) {
-                } catch (System.Runtime.InteropServices.COMException) {
+                } catch (COMException) {
                 }
             }
 

@@ -25,7 +25,7 @@ namespace Cove.Desktop
 
         private static FontFamily Load(string file, string name)
         {
-            string path = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory,
+            string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                 "fonts", file);
             // A missing file or a failed GDI registration yields null.
             if (!System.IO.File.Exists(path) || AddFontResourceEx(path, Private, IntPtr.Zero) == 0) {
@@ -36,9 +36,9 @@ namespace Cove.Desktop
                 // The collection holds every file loaded so far, so the family is picked by its
                 // exact name.
                 foreach (FontFamily family in collection.Families) {
-                    if (string.Equals(family.Name, name, System.StringComparison.Ordinal)) return family;
+                    if (string.Equals(family.Name, name, StringComparison.Ordinal)) return family;
                 }
-            } catch (System.ArgumentException) {
+            } catch (ArgumentException) {
             }
             return null;
         }

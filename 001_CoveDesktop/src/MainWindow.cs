@@ -30,7 +30,7 @@ namespace Cove.Desktop {
         private bool navigationFailed;
         private ulong? loadedDocument;
         private bool startupTimedOut;
-        private readonly System.Windows.Forms.Timer handoffTimeout = new System.Windows.Forms.Timer { Interval = 30000 };
+        private readonly Timer handoffTimeout = new Timer { Interval = 30000 };
         private readonly PushToTalkShortcut pushToTalk;
         private NativeScreenShare screenShare;
         private DesktopDownloads downloads;
@@ -62,9 +62,9 @@ namespace Cove.Desktop {
                     try {
                         CoreWebView2 active = browser?.CoreWebView2;
                         if (!closing && active != null && CoveLinks.IsWorkspace(active.Source)) active.PostWebMessageAsJson(message);
-                    } catch (System.InvalidOperationException) {
+                    } catch (InvalidOperationException) {
                         // Shutdown can race native control disposal; forwarding is safe to skip.
-                    } catch (System.Runtime.InteropServices.COMException) {
+                    } catch (COMException) {
                         // Navigation or WebView2 shutdown can invalidate the core while the bridge message is racing.
                     }
                 });

@@ -317,7 +317,7 @@ namespace Cove.Desktop
                 if (IsWorkspace(core.Source)) core.PostWebMessageAsJson(json.Serialize(value));
             }
             catch (InvalidOperationException) { Stop(false); }
-            catch (System.Runtime.InteropServices.COMException) { Stop(false); }
+            catch (COMException) { Stop(false); }
         }
         public void Dispose()
         {
@@ -327,7 +327,7 @@ namespace Cove.Desktop
             Stop(false);
             try { core.WebResourceResponseReceived -= ResourceReceived; core.SourceChanged -= SourceChanged; }
             catch (InvalidOperationException) { }
-            catch (System.Runtime.InteropServices.COMException) { }
+            catch (COMException) { }
             tray.Dispose();
             trayMenu.Dispose();
         }
@@ -612,7 +612,7 @@ namespace Cove.Desktop
                 foreach (Slot slot in slots)
                 {
                     try { if (slot.Buffer != null) slot.Buffer.Close(); }
-                    catch (System.Runtime.InteropServices.COMException) { }
+                    catch (COMException) { }
                     catch (InvalidOperationException) { }
                 }
             }

@@ -132,7 +132,7 @@ namespace Cove.Setup {
 		internal static async Task<int> Attempt(AutomaticSetup install, Action<int> progress) {
 			// Maps known failures to exit codes. A CryptographicException shares 10 with a hash
 			// mismatch.
-			try { return await install.Run(progress); } catch (UnauthorizedAccessException) { return 17; } catch (IOException) { return 18; } catch (System.ComponentModel.Win32Exception) { return 19; } catch (System.Security.Cryptography.CryptographicException) { return 10; }
+			try { return await install.Run(progress); } catch (UnauthorizedAccessException) { return 17; } catch (IOException) { return 18; } catch (System.ComponentModel.Win32Exception) { return 19; } catch (CryptographicException) { return 10; }
 		}
 
 		[STAThread]
