@@ -348,8 +348,7 @@ namespace Cove.Desktop
             try
             {
                 Detach();
-                EventHandler finished = Finished;
-                finished?.Invoke(this, EventArgs.Empty);
+                Finished?.Invoke(this, EventArgs.Empty);
             }
             finally
             {

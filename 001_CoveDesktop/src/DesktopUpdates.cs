@@ -319,7 +319,7 @@ namespace Cove.Desktop
 			BringToFront();
 			if (takeFocus)
 			{
-				(primary.Visible ? (Control)primary : dismiss).Focus();
+				(primary.Visible ? primary : dismiss).Focus();
 				takeFocus = false;
 			}
 		}

@@ -400,7 +400,7 @@ namespace Cove.Desktop {
       examinedPid = pid;
       checkedAt = DateTime.UtcNow;
       gameWindow = eligible ? active : IntPtr.Zero;
-      gamePid = eligible ? (uint)pid : 0U;
+      gamePid = eligible ? pid : 0U;
       if (eligible) {
         Bind(true);
         UpdateAudienceBadge();

@@ -76,9 +76,8 @@ internal sealed class GameOverlayToast : PassiveGameOverlay
 		// True only when the call succeeds and reports nonzero. Otherwise the toast shows at full
 		// opacity with no fade.
 		motion = SystemParametersInfo(0x1042, 0, out var motionSetting, 0) && motionSetting != 0;
-		var wasVisible = Visible;
 		// Replacing a visible toast restarts its 5 s without fading in again.
-		Opacity = motion && !wasVisible ? 0.05 : 0.98;
+		Opacity = motion && !Visible ? 0.05 : 0.98;
 		clock.Restart();
 		Invalidate();
 		if (!Visible) Show();

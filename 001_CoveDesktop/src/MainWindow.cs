@@ -145,10 +145,9 @@ namespace Cove.Desktop {
 
         protected override void WndProc(ref Message message) {
             const uint WmHotKey = 0x0312;
-            const int HotKeyId = 0x434F;
             // Hotkeys and taskbar messages are ignored once closing has begun, because their
             // targets are being disposed.
-            if (!closing && message.Msg == WmHotKey && message.WParam.ToInt64() == HotKeyId) { overlay?.HandleHotKey(); return; }
+            if (!closing && message.Msg == WmHotKey && message.WParam.ToInt64() == GameOverlay.HotkeyId) { overlay?.HandleHotKey(); return; }
             if (!closing && (taskbarCalls?.HandleMessage(message, DeviceDpi) ?? false)) return;
             const uint WmDpiChanged = 0x02E0, WmThemeChanged = 0x001A;
             // The base handler runs first so DeviceDpi is current before the taskbar controls
@@ -160,14 +159,14 @@ namespace Cove.Desktop {
                 return;
             }
             const uint WmSystemCommand = 0x0112, WmPowerBroadcast = 0x0218;
-            const int PushToTalkHotKeyId = PushToTalkShortcut.HotkeyId, PowerSuspend = 4;
+            const int PowerSuspend = 4;
             // Windows uses the low four bits of WM_SYSCOMMAND's wParam internally, so mask them.
             // CheckUpdatesCommand keeps its low nibble zero so the masked value still matches.
             if (message.Msg == WmSystemCommand && (message.WParam.ToInt64() & 0xFFF0) == CheckUpdatesCommand) {
                 updates?.Check(manual: true);
                 return;
             }
-            if (message.Msg == WmHotKey && message.WParam.ToInt64() == PushToTalkHotKeyId) {
+            if (message.Msg == WmHotKey && message.WParam.ToInt64() == PushToTalkShortcut.HotkeyId) {
                 pushToTalk?.Press();
                 return;
             }

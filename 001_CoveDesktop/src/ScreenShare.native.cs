@@ -533,7 +533,7 @@ namespace Cove.Desktop
                     {
                         // Only window sources (Kind 1) pass a process id. Others pass 0. A missing
                         // library or entry point leaves the share running without audio.
-                        try { CaptureNative.CovePlaybackStart(source.Kind == 1 ? unchecked((uint)source.ProcessId) : 0, out playback); }
+                        try { CaptureNative.CovePlaybackStart(source.Kind == 1 ? source.ProcessId : 0, out playback); }
                         catch (DllNotFoundException) { }
                         catch (EntryPointNotFoundException) { }
                     }
