@@ -571,10 +571,10 @@ namespace Cove.Desktop {
       // Focus is handed back before hiding so the game, not another window, gets activation.
       if (restoring) SetForegroundWindow(previous);
       current.HideWorkspace();
-      uint owner;
+      uint pid;
       // SetActiveWindow only applies to windows on the calling thread, such as the owner form
       // opened by preview.
-      if (restoring && GetWindowThreadProcessId(previous, out owner) == GetCurrentThreadId()) SetActiveWindow(previous);
+      if (restoring && GetWindowThreadProcessId(previous, out pid) == GetCurrentThreadId()) SetActiveWindow(previous);
       lastUsed = DateTime.UtcNow;
       if (enabled) postJson(Visibility(false));
     }

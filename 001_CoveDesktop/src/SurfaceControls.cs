@@ -118,7 +118,7 @@ namespace Cove.Desktop
     // Heading drawn with GDI using -0.05 em letter spacing converted to device pixels.
     internal sealed class SurfaceHeading : Label
     {
-        [StructLayout(LayoutKind.Sequential)] private struct Bounds { public int Left, Top, Right, Bottom; }
+        [StructLayout(LayoutKind.Sequential)] private struct Rect { public int Left, Top, Right, Bottom; }
         [DllImport("gdi32.dll")] private static extern int SaveDC(IntPtr dc);
         [DllImport("gdi32.dll")] private static extern bool RestoreDC(IntPtr dc, int saved);
         [DllImport("gdi32.dll")] private static extern IntPtr SelectObject(IntPtr dc, IntPtr obj);
@@ -127,10 +127,10 @@ namespace Cove.Desktop
         [DllImport("gdi32.dll")] private static extern int SetTextColor(IntPtr dc, int color);
         [DllImport("gdi32.dll")] private static extern int SetBkMode(IntPtr dc, int mode);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int DrawText(IntPtr dc,
-            string text, int count, ref Bounds bounds, uint flags);
+            string text, int count, ref Rect bounds, uint flags);
         protected override void OnPaint(PaintEventArgs e)
         {
-            var bounds = new Bounds { Right = ClientSize.Width, Bottom = ClientSize.Height };
+            var bounds = new Rect { Right = ClientSize.Width, Bottom = ClientSize.Height };
             // For example, a 24-point font at 96 DPI gives -0.05 × 24 × 96 / 72 = -1.6, which
             // rounds to -2 pixels per character.
             int extra = (int)Math.Round(-0.05d * Font.SizeInPoints * e.Graphics.DpiX / 72d);

@@ -404,10 +404,10 @@ internal sealed class WindowBar : Panel {
     int available = Math.Min(right - left - iconSize - textGap,
       TextRenderer.MeasureText(e.Graphics, context, Font,
         new Size(int.MaxValue, Height), flags).Width);
-    int context_width = iconSize + textGap + available;
+    int contextWidth = iconSize + textGap + available;
     // The title is centred on the whole bar, then clamped to the free gap. With Width 800 and a
     // width of 200, it starts at 300, or at 250 if right is 450.
-    int drawX = Math.Max(left, Math.Min((Width - context_width) / 2, right - context_width));
+    int drawX = Math.Max(left, Math.Min((Width - contextWidth) / 2, right - contextWidth));
     if (owner.Icon != null)
       e.Graphics.DrawIcon(owner.Icon, new Rectangle(
         drawX, (Height - iconSize) / 2, iconSize, iconSize));

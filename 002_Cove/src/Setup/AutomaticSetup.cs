@@ -42,7 +42,7 @@ namespace Cove.Setup {
 			if (!Environment.Is64BitOperatingSystem || Environment.OSVersion.Version.Major < 10) return 13;
 			string directory = Path.Combine(Path.GetTempPath(), "Cove-setup-" + Guid.NewGuid().ToString("N"));
 			string installer = Path.Combine(directory, "install.exe");
-			string progress_file = Path.Combine(directory, "progress");
+			string progressFile = Path.Combine(directory, "progress");
 			Directory.CreateDirectory(directory);
 			try {
 				show(2);
@@ -61,12 +61,12 @@ namespace Cove.Setup {
 				}
 				string arguments = "/S" + (update ? " /COVEUPDATE" : "") + (desktopOption == null ? "" : " " + desktopOption);
 				Process process;
-				using (FileStream actual_stream = File.OpenRead(installer))
+				using (FileStream actualStream = File.OpenRead(installer))
 				using (SHA256 actual = SHA256.Create()) {
 					// The file on disk must match the hash taken while it was written, or 10 is
 					// returned. The read handle shares only reads, so the file cannot change
 					// before it starts.
-					if (!string.Equals(Convert.ToBase64String(hash), Convert.ToBase64String(actual.ComputeHash(actual_stream)), StringComparison.Ordinal)) return 10;
+					if (!string.Equals(Convert.ToBase64String(hash), Convert.ToBase64String(actual.ComputeHash(actualStream)), StringComparison.Ordinal)) return 10;
 					ProcessStartInfo info = new ProcessStartInfo(installer, arguments);
 					info.UseShellExecute = false;
 					info.CreateNoWindow = true;
@@ -79,7 +79,7 @@ namespace Cove.Setup {
 						int value;
 						// Only rising values are shown, so the bar never moves back. It starts at
 						// 2 to match the earlier show(2).
-						if (TryProgress(progress_file, out value) && value > last) { last = value; show(value); }
+						if (TryProgress(progressFile, out value) && value > last) { last = value; show(value); }
 						await Task.Delay(65);
 					}
 					if (process.ExitCode != 0) return process.ExitCode;
@@ -93,7 +93,7 @@ namespace Cove.Setup {
 				// Cleanup is best effort. A failure is swallowed so it cannot replace the result,
 				// and the folder may be left behind.
 				try {
-					File.Delete(progress_file);
+					File.Delete(progressFile);
 					File.Delete(installer);
 					Directory.Delete(directory);
 				} catch (IOException) {
@@ -107,8 +107,8 @@ namespace Cove.Setup {
 			try {
 				// FileShare.ReadWrite lets the installer keep writing. Only plain digits from 0 to
 				// 100, at most four bytes, count, and a missing or locked file gives false.
-				using (FileStream progress_stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-				using (StreamReader progress = new StreamReader(progress_stream)) return progress_stream.Length <= 4 && int.TryParse(progress.ReadToEnd(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out value) && value >= 0 && value <= 100;
+				using (FileStream progressStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+				using (StreamReader progress = new StreamReader(progressStream)) return progressStream.Length <= 4 && int.TryParse(progress.ReadToEnd(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out value) && value >= 0 && value <= 100;
 			} catch (IOException) {
 				return false;
 			}
@@ -138,11 +138,11 @@ namespace Cove.Setup {
 		[STAThread]
 		private static int Main(string[] args) {
 			AutomaticSetup install = new AutomaticSetup(args);
-			string text = string.IsNullOrEmpty(install.qaKey) ? "Windows" : Path.GetFileName(install.qaKey);
+			string target = string.IsNullOrEmpty(install.qaKey) ? "Windows" : Path.GetFileName(install.qaKey);
 			bool created;
 			// Local\ scopes the mutex to this session, and a second launcher for the same target
 			// exits with 15.
-			using (new Mutex(false, @"Local\Cove.Setup.Splash." + text, out created)) {
+			using (new Mutex(false, @"Local\Cove.Setup.Splash." + target, out created)) {
 				if (!created) return 15;
 				if (install.Quiet) {
 					return Attempt(install, progress => { }).GetAwaiter().GetResult();
