@@ -388,7 +388,7 @@ namespace Cove.Desktop
             GameInstall[] catalogue = Installs();
             // Base names of catalogued executables; a process with one of these names is examined
             // even without a visible window.
-            var steamNames = new HashSet<string>(
+            var executableNames = new HashSet<string>(
                 catalogue.Where(g => g.Executable != null).Select(g => Path.GetFileNameWithoutExtension(g.Executable)),
                 StringComparer.OrdinalIgnoreCase);
             bool hasUbisoft = catalogue.Any(g => g.Provider == "ubisoft");
@@ -412,12 +412,12 @@ namespace Cove.Desktop
                         if (match == null)
                         {
                             if (catalogue.Length == 0 || Helper(name)) continue;
-                            bool title = steamNames.Contains(name);
+                            bool catalogued = executableNames.Contains(name);
                             // Any other name can match only through the window rules in Match,
                             // which need a Ubisoft entry or a -Win64-Shipping name.
-                            if (!title && !hasUbisoft && !name.EndsWith("-Win64-Shipping", IgnoreCase)) continue;
+                            if (!catalogued && !hasUbisoft && !name.EndsWith("-Win64-Shipping", IgnoreCase)) continue;
                             bool window = windowOwners.Contains((uint)process.Id);
-                            if (!title && !window) continue;
+                            if (!catalogued && !window) continue;
                             match = Match(name, ImagePath(process.Id), window, catalogue);
                         }
                         // Once the foreground process is chosen, best equals active and nothing

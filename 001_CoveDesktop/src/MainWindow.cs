@@ -97,10 +97,10 @@ namespace Cove.Desktop {
             // Keep a landscape launch shape while still allowing narrow windows; the larger
             // size remains the first-run default but no longer becomes the smallest usable window.
             MinimumSize = new Size(380, 450);
-            Rectangle user = Screen.FromPoint(Cursor.Position).WorkingArea;
+            Rectangle workArea = Screen.FromPoint(Cursor.Position).WorkingArea;
             // The size is clamped to the work area of the monitor under the cursor; for example, a
             // 1366×728 area gives 1200×728.
-            Size = new Size(Math.Min(1200, user.Width), Math.Min(820, user.Height));
+            Size = new Size(Math.Min(1200, workArea.Width), Math.Min(820, workArea.Height));
             BackColor = Color.FromArgb(36, 33, 32);
             ForeColor = Color.FromArgb(250, 243, 237);
             Font = DesktopFonts.Text(10);
