@@ -164,18 +164,15 @@ namespace Cove.Desktop
             switch (command.type)
             {
                 case "cove.share.stop": Stop(false); break;
-                case "cove.share.audioOff": { CaptureRun current = run; if (current != null) current.StopAudio(); } break;
+                case "cove.share.audioOff": run?.StopAudio(); break;
                 case "cove.share.live":
                     // "Sharing" is shown only after capture began or a camera was chosen.
                     if (run != null || deviceSelected)
                         ShowStatus(true);
                     break;
                 case "cove.share.read":
-                {
-                    CaptureRun current = run;
-                    if (current != null) current.Read(command.kind, command.slot, command.serial);
+                    run?.Read(command.kind, command.slot, command.serial);
                     break;
-                }
                 case "cove.share.configure":
                     // Camera shares have no run, so they only echo the accepted settings. Revision
                     // must be positive because a run starts at 0 and drops non-increasing
